@@ -25,7 +25,10 @@ public class TestesSplash
   {
     string png = Path.GetTempFileName();
     Termina(Iniciar("--quadro \"" + png + "\" 0.5 " + argumentos), 15000);
-    using (Bitmap b = new Bitmap(png)) return new Bitmap(b);
+    Bitmap quadro;
+    using (Bitmap lido = new Bitmap(png)) quadro = new Bitmap(lido);
+    File.Delete(png);
+    return quadro;
   }
 
   // A barra começa em x 160 e tem 640 px em PROG 1: verde até PROG, o trilho escuro depois.
