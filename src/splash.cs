@@ -223,7 +223,7 @@ class Tela : Form
     GraphicsState est = g.Save();
     g.TranslateTransform(cx, cy);
     g.ScaleTransform(esc * larg, esc);
-    g.TranslateTransform(-Vet.Largura / 2, -302);
+    g.TranslateTransform(-Vet.Largura / 2, -Vet.Altura / 2);
     using (SolidBrush b = new SolidBrush(Texto))
     {
       g.FillPolygon(b, Vet.Cima);
@@ -238,8 +238,8 @@ class Tela : Form
   static void Luz(Graphics g, PointF[] poli, double ini)
   {
     PointF[] s = Vet.Trecho(poli, ini, 0.09);
-    using (Pen rastro = new Pen(Color.FromArgb(45, 67, 229, 154), 30))
-    using (Pen halo = new Pen(Color.FromArgb(110, 67, 229, 154), 15))
+    using (Pen rastro = new Pen(Color.FromArgb(45, Verde), 30))
+    using (Pen halo = new Pen(Color.FromArgb(110, Verde), 15))
     using (Pen pincel = new Pen(Color.FromArgb(242, 255, 248), 5))
       foreach (Pen c in new[] { rastro, halo, pincel })
       {
