@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -37,7 +38,7 @@ static class Vet
       acu[i + 1] = acu[i] + Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
     }
     double total = acu[n];
-    var res = new System.Collections.Generic.List<PointF>();
+    var res = new List<PointF>();
     int passos = 18;
     for (int s = 0; s <= passos; s++)
     {
@@ -189,12 +190,12 @@ class Tela : Form
 
     // Barra fina com um brilho que corre por ela: a parte que ainda falta fica parada.
     using (SolidBrush trilho = new SolidBrush(Color.FromArgb(34, 44, 38)))
-      g.FillRectangle(trilho, (float)(L - 320) / 2, 274, 320, 4);
+      g.FillRectangle(trilho, (L - 320) / 2f, 274, 320, 4);
     float larg = (float)(320 * Math.Max(0.01, Math.Min(1.0, prog)));
     if (larg > 1f)
     {
-      using (LinearGradientBrush barra = new LinearGradientBrush(new RectangleF(80, 274, Math.Max(2, larg), 4), VerdeEscuro, Verde, 0f))
-        g.FillRectangle(barra, (float)(L - 320) / 2, 274, larg, 4);
+      using (LinearGradientBrush barra = new LinearGradientBrush(new RectangleF((L - 320) / 2f, 274, Math.Max(2, larg), 4), VerdeEscuro, Verde, 0f))
+        g.FillRectangle(barra, (L - 320) / 2f, 274, larg, 4);
       float p = (float)(t * 0.55 % 1.0) * (larg + 60) - 60;
       g.SetClip(new RectangleF((L - 320) / 2f, 274, larg, 4));
       using (LinearGradientBrush b = new LinearGradientBrush(new RectangleF((L - 320) / 2f + p, 274, 60, 4), Color.Transparent, Color.Transparent, 0f))
